@@ -1,0 +1,23 @@
+using System;
+using System.Collections.Generic;
+
+namespace Velrivo.Interactive.Drone.Control
+{
+    internal class ImageSlice
+    {
+        internal List<MacroBlock> MacroBlocks { get; set; }
+
+        /// <summary>
+        /// Every macroblock is allocated up front; a zero or negative count leaves the list empty.
+        /// </summary>
+        internal ImageSlice(int macroBlockCount)
+        {
+            MacroBlocks = new List<MacroBlock>();
+
+            for (int Index = 0; Index < macroBlockCount; Index++)
+            {
+                MacroBlocks.Add(new MacroBlock());
+            }
+        }
+    }
+}
