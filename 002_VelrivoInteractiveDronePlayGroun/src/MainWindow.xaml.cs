@@ -94,6 +94,7 @@ namespace Velrivo.Interactive.Drone.PlayGround
 
             // Ensure that the Drone SSID is set correctly!
             droneControllerConfiguration.NetworkIdentifier = @"ardrone_229";
+            droneControllerConfiguration.DroneIpAddress = Properties.Settings.Default.DroneIpAddress;
 
             // Enable all desired threads
             droneControllerConfiguration.EnableNavigationDataThread = true;
@@ -389,6 +390,7 @@ namespace Velrivo.Interactive.Drone.PlayGround
             if (inputProvider != null)
             {
                 inputProvider.Dispose();
+                inputProvider = null;
             }
         }
 
@@ -1017,6 +1019,8 @@ namespace Velrivo.Interactive.Drone.PlayGround
                 // The assist provider is in place only while the designer dialog is open.
                 // ShowDialog blocks until the dialog closes, and then the provider chosen in the
                 // combobox is restored.
+                ClearInputProvider();
+                StopScreenInputTimer();
                 inputProvider = new AssistInputProvider(droneController);
                 inputProvider.Initialize(droneControllerConfiguration.RollThrottle, droneControllerConfiguration.PitchThrottle, droneControllerConfiguration.HeightThrottle, droneControllerConfiguration.YawThrottle);
                 var designer = new PathDesigner(droneController);
@@ -1035,6 +1039,7 @@ namespace Velrivo.Interactive.Drone.PlayGround
             // initializing a provider is shown in a message box instead of propagating.
             try
             {
+                ClearInputProvider();
                 switch (inputProviderIndex)
                 {
                     case 0:
@@ -1079,6 +1084,8 @@ namespace Velrivo.Interactive.Drone.PlayGround
                 }
                 else
                 {
+                    ClearInputProvider();
+                    StopScreenInputTimer();
                     inputProvider = new AssistInputProvider(droneController);
                     inputProvider.Initialize(droneControllerConfiguration.RollThrottle, droneControllerConfiguration.PitchThrottle, droneControllerConfiguration.HeightThrottle, droneControllerConfiguration.YawThrottle);
                     // The indoor configuration is applied before vision detection starts. From

@@ -12,5 +12,14 @@ namespace Velrivo.Interactive.Drone.PlayGround.Properties {
                 return defaultInstance;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("192.168.1.1")]
+        public string DroneIpAddress {
+            get {
+                return ((string)(this["DroneIpAddress"]));
+            }
+        }
     }
 }
