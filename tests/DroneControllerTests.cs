@@ -156,6 +156,27 @@ namespace Velrivo.Interactive.Drone.Tests
         }
 
         [Fact]
+        public void NavigationDataWithoutHeaderOrMatchingChecksumIsRefused()
+        {
+            DroneController controller = new DroneController();
+            List<Byte> packet = new List<Byte>();
+            foreach (UInt32 value in new UInt32[] { 0x55667788, 1, 7, 0 })
+            {
+                packet.AddRange(BitConverter.GetBytes(value));
+            }
+            packet.AddRange(new Byte[] { 0xFF, 0xFF, 8, 0 });
+            packet.AddRange(BitConverter.GetBytes((UInt32)packet.Take(16).Sum(b => b) + 1));
+
+            Assert.Throws<InvalidDataException>(() => controller.ParseNavigationData(packet.ToArray()));
+            Assert.Throws<InvalidDataException>(() => controller.ParseNavigationData(packet.Skip(4).ToArray()));
+            Assert.False(controller.DroneIsFlying);
+            packet[16 + 4]--;
+            controller.ParseNavigationData(packet.ToArray());
+            Assert.True(controller.DroneIsFlying);
+            Assert.Equal(ConnectionStatus.Connected, controller.ConnectionStatus);
+        }
+
+        [Fact]
         public void LinkIsLostWithoutNavigationDataFor5Seconds()
         {
             using (StandInLink link = new StandInLink())

@@ -38,11 +38,11 @@ namespace Velrivo.Interactive.Drone.Tests
             writer.Write(0x20, 22);
             write("01" + "010" + "000" + "00001");
             writer.Write(0, 32);
-            write("0" + "10000001");
+            write("0" + "11000001" + "10");
             write("0000111001" + "100111" + "0001000001110" + "10001011" + "101");
             writer.Write(0, 30);
-            writer.Write(512, 10);
-            writer.Write(512, 10);
+            writer.Write(341, 10);
+            writer.Write(341, 10);
             for (Int32 gob = 0; gob < 9; gob++)
             {
                 if (gob > 0)
@@ -58,7 +58,8 @@ namespace Velrivo.Interactive.Drone.Tests
 
             Byte[] pixels = new VideoDecoder().DecodeFrame(writer.ToArray());
 
-            // DC 57, then -3, four zeros, 7, -5: rows and columns (0,0), (0,1), (0,3), (1,2).
+            // The quantizer 1 goes up by 1 to 2. DC 57, then -3, four zeros, 7, -5: rows and
+            // columns (0,0), (0,1), (0,3), (1,2); Cb and Cr 341 * 3 / 8 = 128, no colour.
             Int32[,] coefficients = { { 0, 0, 57 }, { 0, 1, -3 }, { 0, 3, 7 }, { 1, 2, -5 } };
             Func<Int32, Int32, Double> basis = (u, x) => (u == 0 ? Math.Sqrt(0.5) : 1) * Math.Cos((2 * x + 1) * u * Math.PI / 16) / 2;
             for (Int32 y = 0; y < 8; y++)
@@ -69,7 +70,7 @@ namespace Velrivo.Interactive.Drone.Tests
                     for (Int32 k = 0; k < 4; k++)
                     {
                         Int32 i = coefficients[k, 0], j = coefficients[k, 1];
-                        expected += coefficients[k, 2] * (1 + (1 + i + j)) * basis(i, y) * basis(j, x);
+                        expected += coefficients[k, 2] * (1 + (1 + i + j) * 2) * basis(i, y) * basis(j, x);
                     }
                     Assert.Equal(Math.Max(0, Math.Round(expected)), Pixel(pixels, 176, x, y)[1], 0);
                 }

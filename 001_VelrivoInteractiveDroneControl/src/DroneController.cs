@@ -555,7 +555,7 @@ namespace Velrivo.Interactive.Drone.Control
         /// Reads one navigation data packet: the drone state, the battery of the demo option and
         /// the first tag of the vision detect option, checked against the checksum option.
         /// </summary>
-        private void ParseNavigationData(Byte[] packet)
+        internal void ParseNavigationData(Byte[] packet)
         {
             if (packet.Length < 16 || BitConverter.ToUInt32(packet, 0) != CONST_NavigationDataHeader)
             {
