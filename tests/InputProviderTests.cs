@@ -106,6 +106,27 @@ namespace Velrivo.Interactive.Drone.Tests
         }
 
         [Fact]
+        public void DisposeDoesNotWaitOnAReadWhoseFeedbackWaitsOnTheDisposingThread()
+        {
+            DroneControllerConfiguration configuration = new DroneControllerConfiguration();
+            configuration.EnableInputFeedback = true;
+            DroneController controller = new DroneController(configuration);
+            Thread userInterface = Thread.CurrentThread;
+            ManualResetEventSlim reading = new ManualResetEventSlim();
+            ManualResetEventSlim disposed = new ManualResetEventSlim();
+            // As MainWindow's Dispatcher.Invoke: a read's feedback waits for the UI thread.
+            controller.OnNotifyInputMessage += (sender, e) => { if (Thread.CurrentThread != userInterface) { reading.Set(); disposed.Wait(5000); } };
+            JoystickInputProvider provider = new JoystickInputProvider(controller);
+            provider.Initialize(1, 1, 1, 1);
+            Assert.True(reading.Wait(2000));
+
+            DateTime start = DateTime.UtcNow;
+            provider.Dispose();
+            disposed.Set();
+            Assert.True(DateTime.UtcNow - start < TimeSpan.FromSeconds(1));
+        }
+
+        [Fact]
         public void AssistHoversOnInitializeAndDispose()
         {
             using (StandInLink link = new StandInLink())

@@ -15,7 +15,7 @@ namespace Velrivo.Interactive.Drone.InputProviders
 
         private readonly DroneController droneController;
         private readonly Object readLock = new Object();
-        private Timer readTimer;
+        private volatile Timer readTimer;
         private Single rollThrottle;
         private Single pitchThrottle;
         private Single heightThrottle;
@@ -40,7 +40,8 @@ namespace Velrivo.Interactive.Drone.InputProviders
         }
 
         /// <summary>
-        /// Stops reading, releases the device and leaves the drone hovering.
+        /// Stops reading, releases the device and leaves the drone hovering. The lock guards the
+        /// device only: SetFlightParameters may wait on the UI thread, which may be the caller.
         /// </summary>
         public void Dispose()
         {
@@ -53,8 +54,8 @@ namespace Velrivo.Interactive.Drone.InputProviders
                 this.readTimer.Dispose();
                 this.readTimer = null;
                 this.CloseDevice();
-                this.droneController.SetFlightParameters(0, 0, 0, 0);
             }
+            this.droneController.SetFlightParameters(0, 0, 0, 0);
         }
 
         protected abstract void OpenDevice();
@@ -67,17 +68,24 @@ namespace Velrivo.Interactive.Drone.InputProviders
 
         protected abstract void CloseDevice();
 
+        /// <summary>
+        /// Sends the reading; when Dispose came meanwhile, hovering again, so that hover stays last.
+        /// </summary>
         private void ReadTimer_Elapsed(Object state)
         {
+            Single roll, pitch, height, yaw;
             lock (this.readLock)
             {
                 if (this.readTimer == null)
                 {
                     return;
                 }
-                Single roll, pitch, height, yaw;
                 this.ReadDevice(out roll, out pitch, out height, out yaw);
-                this.droneController.SetFlightParameters(Math.Clamp(roll, -1f, 1f) * this.rollThrottle, Math.Clamp(pitch, -1f, 1f) * this.pitchThrottle, Math.Clamp(height, -1f, 1f) * this.heightThrottle, Math.Clamp(yaw, -1f, 1f) * this.yawThrottle);
+            }
+            this.droneController.SetFlightParameters(Math.Clamp(roll, -1f, 1f) * this.rollThrottle, Math.Clamp(pitch, -1f, 1f) * this.pitchThrottle, Math.Clamp(height, -1f, 1f) * this.heightThrottle, Math.Clamp(yaw, -1f, 1f) * this.yawThrottle);
+            if (this.readTimer == null)
+            {
+                this.droneController.SetFlightParameters(0, 0, 0, 0);
             }
         }
     }
