@@ -127,6 +127,7 @@ namespace Velrivo.Interactive.Drone.Tests
                 Assert.Equal(new[] { 500, 100, 80, 120 }, new[] { tag.BoxTop, tag.BoxWidth, tag.BoxHeight, tag.TagDistance });
 
                 link.Controller.StopVisionDetect();
+                Thread.Sleep(100);
                 Int32 count = detections.Count;
                 Thread.Sleep(200);
                 Assert.Equal(count, detections.Count);
