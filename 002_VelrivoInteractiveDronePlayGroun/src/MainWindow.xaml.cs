@@ -319,6 +319,7 @@ namespace Velrivo.Interactive.Drone.PlayGround
         /// </summary>
         private void Disconnect()
         {
+            StopScreenInputTimer();
             if (droneController != null)
             {
                 // The input provider is released before the engines stop. Recording is stopped

@@ -75,9 +75,9 @@ namespace Velrivo.Interactive.Drone.PlayGround
                         num = (float)Math.Sign(num);
                     }
                     Matrix matrix = matrixTransform.Matrix;
-                    // ±1 maps to ±180 degrees, so 0.5 gives 90. Rotate adds to the drone's current
-                    // rotation, while the sweep angle is assigned outright.
-                    matrix.Rotate((double)(num * 180f));
+                    // ±1 maps to ±180 degrees, so 0.5 gives 90. The drone turns by the change from
+                    // the sweep angle, so both keep the same heading.
+                    matrix.Rotate((double)(num * 180f) - this.sweepRotate.Angle);
                     this.sweepRotate.Angle = (double)(num * 180f);
                     matrixTransform.Matrix = matrix;
                 }
