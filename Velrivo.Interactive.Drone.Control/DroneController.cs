@@ -106,14 +106,6 @@ namespace Velrivo.Interactive.Drone.Control
         #region Constructor
 
         /// <summary>
-        /// Initializes a controller with the default configuration; nothing is opened before
-        /// Connect.
-        /// </summary>
-        public DroneController() : this(new DroneControllerConfiguration())
-        {
-        }
-
-        /// <summary>
         /// Initializes a controller with the given configuration; nothing is opened before
         /// Connect.
         /// </summary>

@@ -30,10 +30,10 @@ namespace Velrivo.Interactive.Drone.PlayGround
                     float num = value;
                     if (Math.Abs(num) > 1f)
                     {
-                        num = (float)Math.Sign(num);
+                        num = Math.Sign(num);
                     }
                     Matrix matrix = matrixTransform.Matrix;
-                    matrix.OffsetY = ((JoystickBox.ActualHeight - grid.ActualWidth) / 2.0 * (double)num);
+                    matrix.OffsetY = (JoystickBox.ActualHeight - grid.ActualWidth) / 2.0 * num;
                     matrixTransform.Matrix = matrix;
 
                     JoystickThumb.ShowOuterGlow();
@@ -52,12 +52,12 @@ namespace Velrivo.Interactive.Drone.PlayGround
                     float num = value;
                     if (Math.Abs(num) > 1f)
                     {
-                        num = (float)Math.Sign(num);
+                        num = Math.Sign(num);
                     }
                     Matrix matrix = matrixTransform.Matrix;
                     // Each unit moves the thumb half the grid width, so 0.5 on a 200-wide grid
                     // gives 50.
-                    matrix.OffsetX = this.grid.ActualWidth / 2.0 * (double)num;
+                    matrix.OffsetX = this.grid.ActualWidth / 2.0 * num;
                     matrixTransform.Matrix = matrix;
                     JoystickThumb.ShowOuterGlow();
                 }

@@ -402,7 +402,7 @@ namespace Velrivo.Interactive.Drone.PlayGround
         /// <param name="e">The <see cref="Velrivo.Interactive.Drone.Control.DroneInfoNotificationEventArgs"/> instance containing the event data.</param>
         private void droneController_NotifyDroneInfoMessage(object sender, DroneInfoNotificationEventArgs e)
         {
-            this.Dispatcher.Invoke((System.Action)(() =>
+            this.Dispatcher.Invoke(() =>
             {
                 // update contol groups
                 buttonDroneNavigationStatus.InnerButtonColor = e.WorkerThreadNavigationDataActive ? StatusGreen : Brushes.Red;
@@ -451,7 +451,7 @@ namespace Velrivo.Interactive.Drone.PlayGround
                         buttonRecordingStatus.InnerButtonColor = Brushes.DimGray;
                     }
                 }
-            }));
+            });
         }
 
         /// <summary>
@@ -565,8 +565,6 @@ namespace Velrivo.Interactive.Drone.PlayGround
         /// <param name="e">The <see cref="System.Windows.RoutedEventArgs"/> instance containing the event data.</param>
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            // Initialize Drone Controller
-            DroneController dc = new DroneController();
             buttonHeader.Title = this.simulate ? "Drone Interactive Demo (simulation mode)" : "Drone Interactive Demo";
             random = new Random();
         }

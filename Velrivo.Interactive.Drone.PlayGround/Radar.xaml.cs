@@ -31,10 +31,10 @@ namespace Velrivo.Interactive.Drone.PlayGround
                     float num = value;
                     if (Math.Abs(num) > 1f)
                     {
-                        num = (float)Math.Sign(num);
+                        num = Math.Sign(num);
                     }
                     Matrix matrix = matrixTransform.Matrix;
-                    matrix.OffsetX = this.canvas.ActualWidth / 2.0 * (double)num;
+                    matrix.OffsetX = this.canvas.ActualWidth / 2.0 * num;
                     matrixTransform.Matrix = matrix;
                 }
             }
@@ -53,10 +53,10 @@ namespace Velrivo.Interactive.Drone.PlayGround
                     float num = value;
                     if (Math.Abs(num) > 1f)
                     {
-                        num = (float)Math.Sign(num);
+                        num = Math.Sign(num);
                     }
                     Matrix matrix = matrixTransform.Matrix;
-                    matrix.OffsetY = this.canvas.ActualHeight / 2.0 * (double)num;
+                    matrix.OffsetY = this.canvas.ActualHeight / 2.0 * num;
                     matrixTransform.Matrix = matrix;
                 }
             }
@@ -72,13 +72,13 @@ namespace Velrivo.Interactive.Drone.PlayGround
                     float num = value;
                     if (Math.Abs(num) > 1f)
                     {
-                        num = (float)Math.Sign(num);
+                        num = Math.Sign(num);
                     }
                     Matrix matrix = matrixTransform.Matrix;
                     // ±1 maps to ±180 degrees, so 0.5 gives 90. The drone turns by the change from
                     // the sweep angle, so both keep the same heading.
-                    matrix.Rotate((double)(num * 180f) - this.sweepRotate.Angle);
-                    this.sweepRotate.Angle = (double)(num * 180f);
+                    matrix.Rotate(num * 180f - this.sweepRotate.Angle);
+                    this.sweepRotate.Angle = num * 180f;
                     matrixTransform.Matrix = matrix;
                 }
             }
@@ -102,11 +102,10 @@ namespace Velrivo.Interactive.Drone.PlayGround
                 else
                 {
                     // calc the center of rotation based on current transform
-                    System.Windows.Point currentRotationCenter = new Point(0, 0);
-                    currentRotationCenter = matrix.Transform(currentRotationCenter);
+                    Point currentRotationCenter = matrix.Transform(new Point(0, 0));
                     // Turning about that point rotates the drone in place instead of swinging it
                     // around the canvas origin.
-                    matrix.RotateAt((double) e.DeltaManipulation.Rotation, currentRotationCenter.X, currentRotationCenter.Y);
+                    matrix.RotateAt(e.DeltaManipulation.Rotation, currentRotationCenter.X, currentRotationCenter.Y);
 
                     this.sweepRotate.Angle += e.DeltaManipulation.Rotation;
                 }

@@ -159,7 +159,7 @@ namespace Velrivo.Interactive.Drone.Tests
         [Fact]
         public void NavigationDataWithoutHeaderOrMatchingChecksumIsRefused()
         {
-            DroneController controller = new DroneController();
+            DroneController controller = new DroneController(new DroneControllerConfiguration());
             List<Byte> packet = new List<Byte>();
             foreach (UInt32 value in new UInt32[] { 0x55667788, 1, 7, 0 })
             {

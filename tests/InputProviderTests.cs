@@ -87,7 +87,7 @@ namespace Velrivo.Interactive.Drone.Tests
         [Fact]
         public void DeviceProvidersThrowWhenNoDeviceIsAttached()
         {
-            DroneController controller = new DroneController();
+            DroneController controller = new DroneController(new DroneControllerConfiguration());
             Joystick.StandInDevice = null;
             Wiimote.StandInDevice = null;
             SensorManager.StandInDevice = null;
