@@ -14,7 +14,7 @@ namespace Velrivo.Interactive.Drone.Control
         {
             MacroBlocks = new List<MacroBlock>();
 
-            for (int Index = 0; Index < macroBlockCount; Index++)
+            for (int index = 0; index < macroBlockCount; index++)
             {
                 MacroBlocks.Add(new MacroBlock());
             }

@@ -27,13 +27,13 @@ namespace Velrivo.Interactive.Drone.PlayGround
                 MatrixTransform matrixTransform = this.JoystickBox.RenderTransform as MatrixTransform;
                 if (matrixTransform != null)
                 {
-                    float num = value;
-                    if (Math.Abs(num) > 1f)
+                    float deflection = value;
+                    if (Math.Abs(deflection) > 1f)
                     {
-                        num = Math.Sign(num);
+                        deflection = Math.Sign(deflection);
                     }
                     Matrix matrix = matrixTransform.Matrix;
-                    matrix.OffsetY = (JoystickBox.ActualHeight - grid.ActualWidth) / 2.0 * num;
+                    matrix.OffsetY = (JoystickBox.ActualHeight - grid.ActualWidth) / 2.0 * deflection;
                     matrixTransform.Matrix = matrix;
 
                     JoystickThumb.ShowOuterGlow();
@@ -49,15 +49,15 @@ namespace Velrivo.Interactive.Drone.PlayGround
                 MatrixTransform matrixTransform = this.JoystickBox.RenderTransform as MatrixTransform;
                 if (matrixTransform != null)
                 {
-                    float num = value;
-                    if (Math.Abs(num) > 1f)
+                    float deflection = value;
+                    if (Math.Abs(deflection) > 1f)
                     {
-                        num = Math.Sign(num);
+                        deflection = Math.Sign(deflection);
                     }
                     Matrix matrix = matrixTransform.Matrix;
                     // Each unit moves the thumb half the grid width, so 0.5 on a 200-wide grid
                     // gives 50.
-                    matrix.OffsetX = this.grid.ActualWidth / 2.0 * num;
+                    matrix.OffsetX = this.grid.ActualWidth / 2.0 * deflection;
                     matrixTransform.Matrix = matrix;
                     JoystickThumb.ShowOuterGlow();
                 }

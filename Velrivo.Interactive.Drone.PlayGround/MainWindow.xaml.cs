@@ -335,7 +335,7 @@ namespace Velrivo.Interactive.Drone.PlayGround
                 }
 
                 droneController.Disconnect();
-                listBox1.Items.Clear();
+                listBoxTrace.Items.Clear();
                 buttonDroneNavigationStatus.InnerButtonColor = Brushes.Red;
                 buttonTakeOff.Content = "Take Off";
             }
@@ -465,14 +465,14 @@ namespace Velrivo.Interactive.Drone.PlayGround
             if (this.Dispatcher.CheckAccess())
             {
                 // clear listbox if too many items already in it
-                if (listBox1.Items.Count > 512)
+                if (listBoxTrace.Items.Count > 512)
                 {
-                    listBox1.Items.Clear();
-                    listBox1.Items.Add("Trace cleared.");
+                    listBoxTrace.Items.Clear();
+                    listBoxTrace.Items.Add("Trace cleared.");
                 }
 
-                listBox1.Items.Add(message);
-                listBox1.ScrollIntoView(listBox1.Items[listBox1.Items.Count - 1]);
+                listBoxTrace.Items.Add(message);
+                listBoxTrace.ScrollIntoView(listBoxTrace.Items[listBoxTrace.Items.Count - 1]);
             }
             else
             {
@@ -481,14 +481,14 @@ namespace Velrivo.Interactive.Drone.PlayGround
                 this.Dispatcher.Invoke((System.Action<string>)((string x) =>
                 {
                     // clear listbox if too many items already in it
-                    if (listBox1.Items.Count > 512)
+                    if (listBoxTrace.Items.Count > 512)
                     {
-                        listBox1.Items.Clear();
-                        listBox1.Items.Add("Trace cleared.");
+                        listBoxTrace.Items.Clear();
+                        listBoxTrace.Items.Add("Trace cleared.");
                     }
 
-                    listBox1.Items.Add(x);
-                    listBox1.ScrollIntoView(listBox1.Items[listBox1.Items.Count - 1]);
+                    listBoxTrace.Items.Add(x);
+                    listBoxTrace.ScrollIntoView(listBoxTrace.Items[listBoxTrace.Items.Count - 1]);
                 }), message);
             }
         }

@@ -28,13 +28,13 @@ namespace Velrivo.Interactive.Drone.PlayGround
                 MatrixTransform matrixTransform = this.drone.RenderTransform as MatrixTransform;
                 if (matrixTransform != null)
                 {
-                    float num = value;
-                    if (Math.Abs(num) > 1f)
+                    float deflection = value;
+                    if (Math.Abs(deflection) > 1f)
                     {
-                        num = Math.Sign(num);
+                        deflection = Math.Sign(deflection);
                     }
                     Matrix matrix = matrixTransform.Matrix;
-                    matrix.OffsetX = this.canvas.ActualWidth / 2.0 * num;
+                    matrix.OffsetX = this.canvas.ActualWidth / 2.0 * deflection;
                     matrixTransform.Matrix = matrix;
                 }
             }
@@ -50,13 +50,13 @@ namespace Velrivo.Interactive.Drone.PlayGround
                 MatrixTransform matrixTransform = this.drone.RenderTransform as MatrixTransform;
                 if (matrixTransform != null)
                 {
-                    float num = value;
-                    if (Math.Abs(num) > 1f)
+                    float deflection = value;
+                    if (Math.Abs(deflection) > 1f)
                     {
-                        num = Math.Sign(num);
+                        deflection = Math.Sign(deflection);
                     }
                     Matrix matrix = matrixTransform.Matrix;
-                    matrix.OffsetY = this.canvas.ActualHeight / 2.0 * num;
+                    matrix.OffsetY = this.canvas.ActualHeight / 2.0 * deflection;
                     matrixTransform.Matrix = matrix;
                 }
             }
@@ -69,16 +69,16 @@ namespace Velrivo.Interactive.Drone.PlayGround
                 MatrixTransform matrixTransform = this.drone.RenderTransform as MatrixTransform;
                 if (matrixTransform != null)
                 {
-                    float num = value;
-                    if (Math.Abs(num) > 1f)
+                    float deflection = value;
+                    if (Math.Abs(deflection) > 1f)
                     {
-                        num = Math.Sign(num);
+                        deflection = Math.Sign(deflection);
                     }
                     Matrix matrix = matrixTransform.Matrix;
                     // ±1 maps to ±180 degrees, so 0.5 gives 90. The drone turns by the change from
                     // the sweep angle, so both keep the same heading.
-                    matrix.Rotate(num * 180f - this.sweepRotate.Angle);
-                    this.sweepRotate.Angle = num * 180f;
+                    matrix.Rotate(deflection * 180f - this.sweepRotate.Angle);
+                    this.sweepRotate.Angle = deflection * 180f;
                     matrixTransform.Matrix = matrix;
                 }
             }
